@@ -463,7 +463,7 @@ namespace Teldevel.Public.AutoUpdate
 		{
 			try
 			{
-				string root=Path.GetFullPath(baseDir).TrimEnd('\\','/')+"\\";
+				string root=Path.GetFullPath(baseDir).TrimEnd('\\','/')+Path.DirectorySeparatorChar;
 				string full=Path.GetFullPath(path);
 				return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
 			}
@@ -508,14 +508,14 @@ namespace Teldevel.Public.AutoUpdate
 				string[] fileNames = Directory.GetFiles(sourcePath);
 				for ( int i = 0; i < fileNames.Length; i++)
 				{
-					string [] files=fileNames[i].Split('\\');
+					string [] files=fileNames[i].Split('\\','/');
 					File.Copy(fileNames[i], objPath + @"\" + files[files.Length-1],true);
 				}
 				//文件夹的处理
 				string[] dirNames = Directory.GetDirectories(sourcePath);
 				for (int j = 0; j < dirNames.Length; j++)
 				{
-					string [] dirs=dirNames[j].Split('\\');
+					string [] dirs=dirNames[j].Split('\\','/');
 					CopyFile(dirNames[j], objPath + @"\" + dirs[dirs.Length-1]);
 				}	
 			}
