@@ -27,8 +27,9 @@ namespace Teldevel.Public.AutoUpdate.Tests
 					{
 						HttpListenerContext context=listener.GetContext();
 						string file=Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
-						byte[] data=File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-						context.Response.StatusCode=File.Exists(file) || Directory.Exists(file) ? 200 : 404;
+						bool found=File.Exists(file);
+						byte[] data=found ? File.ReadAllBytes(file) : new byte[0];
+						context.Response.StatusCode=found || Directory.Exists(file) ? 200 : 404;
 						context.Response.ContentLength64=data.Length;
 						if (context.Request.HttpMethod!="HEAD") context.Response.OutputStream.Write(data,0,data.Length);
 						context.Response.Close();
