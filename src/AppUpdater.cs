@@ -162,7 +162,8 @@ namespace Teldevel.Public.AutoUpdate
 					{
 						if (f>-1)
 						{
-							if(fileversion.CompareTo(localList[f+1].ToString())>0)
+							Version serverVersion, localVersion;
+							if(Version.TryParse(fileversion,out serverVersion) && Version.TryParse(localList[f+1].ToString(),out localVersion) ? serverVersion>localVersion : fileversion.CompareTo(localList[f+1].ToString())>0)
 							{
 								temp[0]=filename;
 								temp[1]=fileversion;
@@ -282,6 +283,7 @@ namespace Teldevel.Public.AutoUpdate
 							test.Method="HEAD"; 
 							test.AllowAutoRedirect = false; 
 							HttpWebResponse res =(HttpWebResponse)test.GetResponse() ; 
+							res.Close();
 							break;
 						}
 						catch
@@ -431,7 +433,7 @@ namespace Teldevel.Public.AutoUpdate
 						s.Close();
 						//检查本机目录是否存在（升级文件可能放在某目录下）
 						CreateDirtory(path); 
-						FileStream dstm=new FileStream(path,FileMode.OpenOrCreate , FileAccess.Write);
+						FileStream dstm=new FileStream(path,FileMode.Create , FileAccess.Write);
 						dstm.Write(data,0,data.Length);
 						dstm.Close(); //关闭文件
 
@@ -441,6 +443,10 @@ namespace Teldevel.Public.AutoUpdate
 					catch(WebException we)
 					{
 					    AsnyShowMessage("更新文件下载失败," + we.Message.ToString());                      
+					}
+					finally
+					{
+						myrep.Close();
 					}
 				}//for
 					
@@ -581,12 +587,13 @@ namespace Teldevel.Public.AutoUpdate
 			//覆盖更新文件到主目录
 			try
 			{
-				CopyFile(tempUpdatePath, Directory.GetCurrentDirectory());
+				CopyFile(tempUpdatePath, Application.StartupPath);
 				Directory.Delete(tempUpdatePath,true);//删除临时目录
 
 			}
-			catch
-			{				
+			catch(Exception e)
+			{
+				throw new Exception("更新文件复制失败，" + e.Message.ToString());
 			}
 			//引发事件，提示UI作相应的操作
 			if (UpdateOverCallback != null)

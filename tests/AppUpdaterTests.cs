@@ -51,14 +51,15 @@ namespace Teldevel.Public.AutoUpdate.Tests
 		[Fact]
 		public void CheckForUpdateCountsNewAndHigherFiles()
 		{
-			string server=WriteList(NewFolder(), new string[0], "A.dll=1.0.1", "B.dll=1.0.0", "docs\\C.txt=1.0.0");
-			string local=WriteList(NewFolder(), new string[0], "A.dll=1.0.0", "B.dll=1.0.0");
+			string server=WriteList(NewFolder(), new string[0], "A.dll=1.0.1", "B.dll=1.0.0", "docs\\C.txt=1.0.0", "D.dll=1.10");
+			string local=WriteList(NewFolder(), new string[0], "A.dll=1.0.0", "B.dll=1.0.0", "D.dll=1.9");
 			Hashtable files;
 			using (AppUpdater updater=new AppUpdater())
 			{
-				Assert.Equal(2, updater.CheckForUpdate(server, local, out files));
+				Assert.Equal(3, updater.CheckForUpdate(server, local, out files));
 				Assert.Equal(new string[] { "A.dll", "1.0.1", null }, (string[])files[0]);
 				Assert.Equal(new string[] { "docs\\C.txt", "1.0.0", null }, (string[])files[1]);
+				Assert.Equal(new string[] { "D.dll", "1.10", null }, (string[])files[2]);
 			}
 		}
 
@@ -101,7 +102,7 @@ namespace Teldevel.Public.AutoUpdate.Tests
 		}
 
 		/// <summary>
-		/// 在目录中以mono启动AutoUpdate.exe，返回退出码和输出
+		/// 从另一个工作目录以mono启动目录中的AutoUpdate.exe，返回退出码和输出
 		/// </summary>
 		private static int RunAutoUpdate(string folder, out string output)
 		{
@@ -109,8 +110,8 @@ namespace Teldevel.Public.AutoUpdate.Tests
 			{
 				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file), true);
 			}
-			ProcessStartInfo start=new ProcessStartInfo("mono", "AutoUpdate.exe");
-			start.WorkingDirectory=folder;
+			ProcessStartInfo start=new ProcessStartInfo("mono", "\""+Path.Combine(folder, "AutoUpdate.exe")+"\"");
+			start.WorkingDirectory=NewFolder();
 			start.UseShellExecute=false;
 			start.RedirectStandardOutput=true;
 			start.StandardOutputEncoding=Encoding.UTF8;
@@ -134,6 +135,7 @@ namespace Teldevel.Public.AutoUpdate.Tests
 			WriteList(site, new string[0], "App.txt=1.0.1", "docs\\readme.txt=1.0.0", "..\\outside.txt=1.0.0", "missing.txt=1.0.0");
 			string folder=NewFolder();
 			File.WriteAllText(Path.Combine(folder, "App.txt"), "old");
+			File.WriteAllText(Directory.CreateDirectory(Path.Combine(folder, "Update")).FullName+"/App.txt", "stale and longer");
 			string closed="http://127.0.0.1:"+Site.FreePort();
 			string output;
 			using (Site server=new Site(site))
@@ -153,6 +155,13 @@ namespace Teldevel.Public.AutoUpdate.Tests
 				Assert.False(Directory.Exists(Path.Combine(folder, "Update")));
 
 				Assert.Equal(0, RunAutoUpdate(folder, out output));
+				Assert.DoesNotContain("更新结束！", output);
+
+				string blocked=NewFolder();
+				File.WriteAllText(Path.Combine(blocked, "docs"), "not a folder");
+				WriteList(blocked, new string[] { server.Url }, "App.txt=1.0.1");
+				RunAutoUpdate(blocked, out output);
+				Assert.Contains("更新文件复制失败", output);
 				Assert.DoesNotContain("更新结束！", output);
 			}
 
