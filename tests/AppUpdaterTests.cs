@@ -135,7 +135,7 @@ namespace Teldevel.Public.AutoUpdate.Tests
 			WriteList(site, new string[0], "App.txt=1.0.1", "docs\\readme.txt=1.0.0", "..\\outside.txt=1.0.0", "missing.txt=1.0.0");
 			string folder=NewFolder();
 			File.WriteAllText(Path.Combine(folder, "App.txt"), "old");
-			File.WriteAllText(Directory.CreateDirectory(Path.Combine(folder, "Update")).FullName+"/App.txt", "stale and longer");
+			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "Update")).FullName, "App.txt"), "stale and longer");
 			string closed="http://127.0.0.1:"+Site.FreePort();
 			string output;
 			using (Site server=new Site(site))
