@@ -251,7 +251,7 @@ namespace Teldevel.Public.AutoUpdate
 			}
 			catch(Exception e)
 			{
-				AsnyShowMessage(e.Message.ToString());
+				ShowMessage(e.Message.ToString());
 			}
 		}
 
@@ -288,7 +288,7 @@ namespace Teldevel.Public.AutoUpdate
 						}
 						catch
 						{
-						   AsnyShowMessage(String.Format("从{0}更新软件失败！",UpdaterUrl));
+						   ShowMessage(String.Format("从{0}更新软件失败！",UpdaterUrl));
 						   continue ;
 						} 
 					}
@@ -371,7 +371,7 @@ namespace Teldevel.Public.AutoUpdate
 				}
 				if (mainAppExe=="AutoUpdate.exe")
 				{
-					AsnyShowMessage("您选择关闭的进程和更新进程同名,更新无法进行~！");
+					ShowMessage("您选择关闭的进程和更新进程同名,更新无法进行~！");
 				}
 
 				WebClient mywc=new WebClient();
@@ -386,7 +386,7 @@ namespace Teldevel.Public.AutoUpdate
 					string path=tempUpdatePath+"\\"+filename;
 					if (!IsInsideFolder(tempUpdatePath, path))
 					{
-						AsnyShowMessage(String.Format("更新文件路径无效：{0}",filename));
+						ShowMessage(String.Format("更新文件路径无效：{0}",filename));
 						continue;
 					}
 					string url=UpdaterUrl + "/"+filename;
@@ -404,7 +404,7 @@ namespace Teldevel.Public.AutoUpdate
 
 					WebResponse myrep=myre.GetResponse() ;
 					fileLength=myrep.ContentLength;
-					AsnyShowMessage("正在下载更新文件,请稍后...");   
+					ShowMessage("正在下载更新文件,请稍后...");   
 					ShowUpdatePercent(0);
                     
 					try
@@ -425,14 +425,14 @@ namespace Teldevel.Public.AutoUpdate
 							float fileLen=data.Length/1024f;
 							int percent= Convert.ToInt32((len/fileLen)*100);
 							ShowUpdatePercent(percent);
-							AsnyShowMessage(String.Format("下载组件{0}文件 ({1}K/{2}K)",filename,len,fileLen));   
+							ShowMessage(String.Format("下载组件{0}文件 ({1}K/{2}K)",filename,len,fileLen));   
 
 						}while(fileLength>0);
 
 						srd.Close();
 						s.Close();
 						//检查本机目录是否存在（升级文件可能放在某目录下）
-						CreateDirtory(path); 
+						CreateDirectory(path); 
 						FileStream dstm=new FileStream(path,FileMode.Create , FileAccess.Write);
 						dstm.Write(data,0,data.Length);
 						dstm.Close(); //关闭文件
@@ -442,7 +442,7 @@ namespace Teldevel.Public.AutoUpdate
 				
 					catch(WebException we)
 					{
-					    AsnyShowMessage("更新文件下载失败," + we.Message.ToString());                      
+					    ShowMessage("更新文件下载失败," + we.Message.ToString());                      
 					}
 					finally
 					{
@@ -483,7 +483,7 @@ namespace Teldevel.Public.AutoUpdate
 		/// 创建目录
 		/// </summary>
 		/// <param name="path">路径</param>
-		private void CreateDirtory (string path)
+		private void CreateDirectory(string path)
 		{
 			if (!File.Exists(path))
 			{
@@ -502,7 +502,7 @@ namespace Teldevel.Public.AutoUpdate
 		}
 
 		/// <summary>
-		/// 复制f1中的文件到f2
+		/// 复制sourcePath中的文件到objPath
 		/// </summary>
 		/// <param name="sourcePath">源路径</param>
 		/// <param name="objPath">目标路径</param>
@@ -538,7 +538,7 @@ namespace Teldevel.Public.AutoUpdate
 			remove{ ShowMessageCallback-=value;}
 		}
 
-		private void AsnyShowMessage(string _message)
+		private void ShowMessage(string _message)
 		{
 			//引发事件
 			if (ShowMessageCallback!=null)
