@@ -179,7 +179,7 @@ namespace Teldevel.Public.AutoUpdate
 
 			catch(Exception e)
 			{
-				throw new Exception("比较更新文件失败，错误码：" +e.Message.ToString());
+				throw new Exception("比较更新文件失败，错误码：" +e.Message);
 			}
 
 
@@ -228,7 +228,7 @@ namespace Teldevel.Public.AutoUpdate
 			 
 			catch(Exception e)
 			{
-			    throw new Exception("远程下载失败" + e.Message.ToString());
+			    throw new Exception("远程下载失败" + e.Message);
 			}
 
 			
@@ -251,7 +251,7 @@ namespace Teldevel.Public.AutoUpdate
 			}
 			catch(Exception e)
 			{
-				ShowMessage(e.Message.ToString());
+				ShowMessage(e.Message);
 			}
 		}
 
@@ -282,7 +282,7 @@ namespace Teldevel.Public.AutoUpdate
 							test.Timeout=15000 ;
 							test.Method="HEAD"; 
 							test.AllowAutoRedirect = false; 
-							HttpWebResponse res =(HttpWebResponse)test.GetResponse() ; 
+							WebResponse res =test.GetResponse() ; 
 							res.Close();
 							break;
 						}
@@ -316,7 +316,7 @@ namespace Teldevel.Public.AutoUpdate
 			}
 			catch(Exception e)
 			{
-				throw new Exception("无法创建本地目录，错误代码：" + e.Message.ToString());
+				throw new Exception("无法创建本地目录，错误代码：" + e.Message);
 			}
             
 			//下载服务器更新列表
@@ -374,9 +374,6 @@ namespace Teldevel.Public.AutoUpdate
 					ShowMessage("您选择关闭的进程和更新进程同名,更新无法进行~！");
 				}
 
-				WebClient mywc=new WebClient();
-
-				int count=htUpdateFile.Count;
 				ShowUpdateAllPercent(0);
 				for(int i=0;i<htUpdateFile.Count;i++)
 				{
@@ -395,7 +392,7 @@ namespace Teldevel.Public.AutoUpdate
 					WebRequest myre=WebRequest.Create(url);
 					try
 					{
-						WebResponse testResponse=myre.GetResponse() ;
+						myre.GetResponse() ;
 					}
 					catch
 					{
@@ -411,7 +408,6 @@ namespace Teldevel.Public.AutoUpdate
 					{
 						byte[] data=new byte[fileLength];
 						Stream s=myrep.GetResponseStream();
-						StreamReader srd=new StreamReader(s);
 						int fileSize=data.Length;
 						int startPos=0;
 						do
@@ -429,7 +425,6 @@ namespace Teldevel.Public.AutoUpdate
 
 						}while(fileLength>0);
 
-						srd.Close();
 						s.Close();
 						//检查本机目录是否存在（升级文件可能放在某目录下）
 						CreateDirectory(path); 
@@ -442,7 +437,7 @@ namespace Teldevel.Public.AutoUpdate
 				
 					catch(WebException we)
 					{
-					    ShowMessage("更新文件下载失败," + we.Message.ToString());                      
+					    ShowMessage("更新文件下载失败," + we.Message);                      
 					}
 					finally
 					{
@@ -455,7 +450,7 @@ namespace Teldevel.Public.AutoUpdate
 			}//try
 			catch(Exception e)
 			{
-			    throw new Exception("下载失败," + e.Message.ToString());                 
+			    throw new Exception("下载失败," + e.Message);                 
 			}
 			
 		}
@@ -593,7 +588,7 @@ namespace Teldevel.Public.AutoUpdate
 			}
 			catch(Exception e)
 			{
-				throw new Exception("更新文件复制失败，" + e.Message.ToString());
+				throw new Exception("更新文件复制失败，" + e.Message);
 			}
 			//引发事件，提示UI作相应的操作
 			if (UpdateOverCallback != null)

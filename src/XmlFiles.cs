@@ -38,8 +38,7 @@ namespace Teldevel.Public.AutoUpdate
 		/// <returns>节点</returns>
 		public XmlNode FindNode(string xPath)
 		{
-			XmlNode nodes=this.SelectSingleNode(xPath);
-			return nodes;
+			return this.SelectSingleNode(xPath);
 		}
 
 		/// <summary>
@@ -49,8 +48,7 @@ namespace Teldevel.Public.AutoUpdate
     	/// <returns>值</returns>
     	public string GetNodeValue(string xPath)
 		{
-		    XmlNode nde=this.SelectSingleNode(xPath);
-		    return nde.InnerText;
+		    return this.SelectSingleNode(xPath).InnerText;
 		}
 		
 		/// <summary>
@@ -60,8 +58,7 @@ namespace Teldevel.Public.AutoUpdate
 		/// <returns></returns>
 		public XmlNodeList GetNodeList(string xPath)
 		{
-			XmlNodeList nodelist=this.SelectSingleNode(xPath).ChildNodes;
-			return nodelist;
+			return this.SelectSingleNode(xPath).ChildNodes;
 		}
       
 	}
