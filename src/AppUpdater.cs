@@ -103,36 +103,36 @@ namespace Teldevel.Public.AutoUpdate
 			updateFileList=new Hashtable();
 			//检查Xml文件是否已经下载
 			if (!File.Exists(serverXmlFile)) return -1; 
-			bool flag=false;
+			bool noLocalList=false;
 			if (!File.Exists(localXmlFile))
 			{
-				flag=true;
+				noLocalList=true;
 			}
 
 			try
 			{   
 				XmlFiles serverXmlFiles=new XmlFiles(serverXmlFile);
-			    XmlNodeList list=serverXmlFiles.GetNodeList("AutoUpdater/Files");
-				XmlNodeList list1;
-				if(!flag)
+			    XmlNodeList serverFiles=serverXmlFiles.GetNodeList("AutoUpdater/Files");
+				XmlNodeList localFiles;
+				if(!noLocalList)
 				{
 					XmlFiles localXmlFiles=new XmlFiles(localXmlFile);
-					list1=localXmlFiles.GetNodeList("AutoUpdater/Files");
+					localFiles=localXmlFiles.GetNodeList("AutoUpdater/Files");
 				}
 				else
 				{
-					list1=null;
+					localFiles=null;
 				}
 
 				int j=0;
-				for (int i=0;i<list.Count;i++)
+				for (int i=0;i<serverFiles.Count;i++)
 				{
 					string[] temp=new string[3];
-					string filename=list.Item(i).Attributes["Name"].Value.Trim();
-					string fileversion=list.Item(i).Attributes["Ver"].Value.Trim();
+					string filename=serverFiles.Item(i).Attributes["Name"].Value.Trim();
+					string fileversion=serverFiles.Item(i).Attributes["Ver"].Value.Trim();
                      
 					//如果本地升级列表文件不存在
-					if (flag)
+					if (noLocalList)
 					{
 						temp[0]=filename;
 						temp[1]=fileversion;
@@ -142,10 +142,10 @@ namespace Teldevel.Public.AutoUpdate
 					}
 
 					ArrayList localList=new ArrayList();
-					for(int k=0;k<list1.Count;k++)
+					for(int k=0;k<localFiles.Count;k++)
 					{
-						string localfilename =list1.Item(k).Attributes["Name"].Value.Trim();
-						string localfileversion =list1.Item(k).Attributes["Ver"].Value.Trim();
+						string localfilename =localFiles.Item(k).Attributes["Name"].Value.Trim();
+						string localfileversion =localFiles.Item(k).Attributes["Ver"].Value.Trim();
 						localList.Add(localfilename);
 						localList.Add(localfileversion);
 					}
@@ -262,9 +262,9 @@ namespace Teldevel.Public.AutoUpdate
 		public bool AutoUpdateChecked()
 		{
 			string lServerXmlFileName="";
-			int num=0;
+			int updateCount=0;
 			//是否需要更新标记
-			bool flag=false;
+			bool needUpdate=false;
 			string lLocalXmlFileName=Application.StartupPath+"\\UpdateList.xml";
             
 			//找到更新站点
@@ -334,13 +334,13 @@ namespace Teldevel.Public.AutoUpdate
 
 			if (!File.Exists(lServerXmlFileName))
 			{
-				return flag;
+				return needUpdate;
 			}
 
 			try
 			{
 				//计算需升级文件的个数
-				num=CheckForUpdate(lServerXmlFileName,lLocalXmlFileName,out htUpdateFile);
+				updateCount=CheckForUpdate(lServerXmlFileName,lLocalXmlFileName,out htUpdateFile);
 
 			}
 			catch
@@ -348,12 +348,12 @@ namespace Teldevel.Public.AutoUpdate
 				throw;
 			}
 			
-			if (num>0)
+			if (updateCount>0)
 			{
-				flag= true;
+				needUpdate= true;
 			}
             
-			return flag;
+			return needUpdate;
 
 		}
 
