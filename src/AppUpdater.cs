@@ -163,7 +163,8 @@ namespace Teldevel.Public.AutoUpdate
 						if (f>-1)
 						{
 							Version serverVersion, localVersion;
-							if(Version.TryParse(fileversion,out serverVersion) && Version.TryParse(localList[f+1].ToString(),out localVersion) ? serverVersion>localVersion : fileversion.CompareTo(localList[f+1].ToString())>0)
+							string localfileversion=localList[f+1].ToString();
+							if(Version.TryParse(fileversion,out serverVersion) && Version.TryParse(localfileversion,out localVersion) ? serverVersion>localVersion : fileversion.CompareTo(localfileversion)>0)
 							{
 								temp[0]=filename;
 								temp[1]=fileversion;
